@@ -107,12 +107,12 @@ VALUES ($id, $type, $start, $end, $files, $threats, $skipped, $errors, $cancelle
         {
             // A stored JSON "null" gives an empty list.
             var findings = JsonSerializer.Deserialize<List<ThreatFinding>>(reader.GetString(10)) ?? new List<ThreatFinding>();
-            // An unknown type text falls back to QuickScan instead of throwing. Times written with
+            // An unknown type text falls back to Quick instead of throwing. Times written with
             // a "Z" or offset are parsed back as local time.
             list.Add(new ScanResult
             {
                 ScanId = reader.GetString(0),
-                ScanType = Enum.TryParse<ScanType>(reader.GetString(1), out var st) ? st : ScanType.QuickScan,
+                ScanType = Enum.TryParse<ScanType>(reader.GetString(1), out var st) ? st : ScanType.Quick,
                 StartTime = DateTime.Parse(reader.GetString(2)),
                 EndTime = DateTime.Parse(reader.GetString(3)),
                 FilesScanned = reader.GetInt32(4),
