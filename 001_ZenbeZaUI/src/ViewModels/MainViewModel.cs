@@ -203,7 +203,8 @@ public partial class MainViewModel : ObservableObject
             const string message = "Aucun périphérique USB amovible détecté.";
             UsbScanDisplay.Reset(message);
             // Resets the USB display so the message replaces any previous results, and no scan
-            // starts.
+            // starts. Reset turns the busy bar on, so it is turned off again.
+            UsbScanDisplay.IsIndeterminateProgress = false;
             SetScanStatus(UsbScanDisplay, message);
             return;
         }
@@ -217,6 +218,7 @@ public partial class MainViewModel : ObservableObject
         {
             const string message = "Veuillez saisir ou sélectionner un chemin cible.";
             CustomScanDisplay.Reset(message);
+            CustomScanDisplay.IsIndeterminateProgress = false;
             SetScanStatus(CustomScanDisplay, message);
             return;
         }
@@ -310,9 +312,8 @@ public partial class MainViewModel : ObservableObject
             while (!timerCts.IsCancellationRequested)
             {
                 await Task.Delay(1000, timerCts.Token).ConfigureAwait(false);
-                // The "mm" format shows only the minutes part, so a scan of 1 h 05 min displays
-                // "05:00".
-                display.ElapsedText = sw.Elapsed.ToString(@"mm\:ss");
+                // Whole minutes, so a scan of 1 h 05 min displays "65:00".
+                display.ElapsedText = FormatMinutes(sw.Elapsed);
             }
         }, timerCts.Token);
 
@@ -342,7 +343,7 @@ public partial class MainViewModel : ObservableObject
                     // scanned exceeds the total, so the text is then left unchanged.
                     var remainingSec = sw.Elapsed.TotalSeconds * (knownTotal - p.FilesScanned) / p.FilesScanned;
                     if (remainingSec >= 0)
-                        display.RemainingText = TimeSpan.FromSeconds(remainingSec).ToString(@"mm\:ss");
+                        display.RemainingText = FormatMinutes(TimeSpan.FromSeconds(remainingSec));
                 }
             }
             
@@ -410,6 +411,8 @@ public partial class MainViewModel : ObservableObject
             _scanCts = null;
         }
     }
+
+    private static string FormatMinutes(TimeSpan time) => $"{(int)time.TotalMinutes:00}:{time.Seconds:00}";
 
     /// <summary>
     /// RealTime has no display, so watcher scans go straight to the orchestrator instead of
@@ -515,6 +518,16 @@ public partial class MainViewModel : ObservableObject
         var (success, message) = await _quarantine.RestoreFileAsync(item);
         // The message is assigned after the refresh, because RefreshQuarantineAsync overwrites
         // QuarantineStatusMessage.
+        if (success) await RefreshQuarantineAsync();
+        QuarantineStatusMessage = message;
+    }
+
+    [RelayCommand]
+    public async Task QuarantineFindingAsync(ThreatFinding finding)
+    {
+        if (finding is null) return;
+        var (success, message, _) = await _quarantine.QuarantineFileAsync(finding.FilePath, finding.ThreatName);
+        // As in RestoreQuarantineItemAsync, the message is assigned after the refresh.
         if (success) await RefreshQuarantineAsync();
         QuarantineStatusMessage = message;
     }
