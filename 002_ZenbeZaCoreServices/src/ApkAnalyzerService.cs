@@ -19,6 +19,8 @@ public sealed class ApkAnalyzerService
     private const uint NoString = 0xFFFFFFFF;
     private const byte StringValueType = 0x03;
 
+    // v1 (JAR) signature block files, by the key's algorithm.
+    private static readonly string[] SignatureFileExtensions = { ".RSA", ".DSA", ".EC" };
     private static readonly byte[] SigningBlockMagic = Encoding.ASCII.GetBytes("APK Sig Block 42");
 
     private readonly ClamAvEngineService _clamAv;
@@ -57,7 +59,7 @@ public sealed class ApkAnalyzerService
 
                 var v1 = zip.Entries.FirstOrDefault(e =>
                     e.FullName.StartsWith("META-INF/", StringComparison.OrdinalIgnoreCase) &&
-                    new[] { ".RSA", ".DSA", ".EC" }.Contains(Path.GetExtension(e.FullName), StringComparer.OrdinalIgnoreCase));
+                    SignatureFileExtensions.Contains(Path.GetExtension(e.FullName), StringComparer.OrdinalIgnoreCase));
                 if (v1 is not null)
                     result.SignatureInfo = $"Signé (schéma v1, {v1.FullName})";
             }

@@ -35,10 +35,10 @@ public sealed class ClamAvEngineService
         var status = ReadSignatureStatus();
         try
         {
-            var (exitCode, output, _) = await RunAsync("clamscan", new[] { "--version" }).ConfigureAwait(false);
+            var (exitCode, output, _) = await ProcessRunner.RunAsync("clamscan", new[] { "--version" }).ConfigureAwait(false);
             status.IsClamAvAvailable = exitCode == 0;
             // The first line, whatever it says, so an "ERROR" printed here reaches the caller.
-            status.ClamAvVersion = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault() ?? string.Empty;
+            status.ClamAvVersion = ProcessRunner.Lines(output).FirstOrDefault() ?? string.Empty;
         }
         catch (Exception ex)
         {
@@ -96,7 +96,7 @@ public sealed class ClamAvEngineService
             args.Add("--config-file=" + _freshclamConfigPath);
         try
         {
-            var (exitCode, output, error) = await RunAsync("freshclam", args).ConfigureAwait(false);
+            var (exitCode, output, error) = await ProcessRunner.RunAsync("freshclam", args).ConfigureAwait(false);
             return (exitCode == 0, (output + error).Trim());
         }
         catch (Exception ex)
@@ -107,7 +107,7 @@ public sealed class ClamAvEngineService
 
     private async Task RunClamScanAsync(List<string> targets, ScanResult result, IProgress<ScanProgress>? progress, CancellationToken ct)
     {
-        using var process = new Process { StartInfo = CreateStartInfo("clamscan", new[] { "--database=" + _databaseDir, "-r" }.Concat(targets)) };
+        using var process = new Process { StartInfo = ProcessRunner.CreateStartInfo("clamscan", new[] { "--database=" + _databaseDir, "-r" }.Concat(targets)) };
         process.Start();
 
         var errorTask = process.StandardError.ReadToEndAsync();
@@ -161,8 +161,7 @@ public sealed class ClamAvEngineService
 
         var errors = await errorTask.ConfigureAwait(false);
         await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
-        result.Errors.AddRange(errors.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(l => l.StartsWith("ERROR", StringComparison.Ordinal)));
+        result.Errors.AddRange(ProcessRunner.Lines(errors).Where(l => l.StartsWith("ERROR", StringComparison.Ordinal)));
     }
 
     /// <summary>
@@ -215,29 +214,5 @@ public sealed class ClamAvEngineService
         using var stream = File.OpenRead(file);
         var read = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
         return Encoding.ASCII.GetString(buffer, 0, read).TrimEnd('\0', ' ');
-    }
-
-    private static ProcessStartInfo CreateStartInfo(string fileName, IEnumerable<string> arguments)
-    {
-        var startInfo = new ProcessStartInfo(fileName)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8
-        };
-        foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
-        return startInfo;
-    }
-
-    private static async Task<(int ExitCode, string Output, string Error)> RunAsync(string fileName, IEnumerable<string> arguments)
-    {
-        using var process = Process.Start(CreateStartInfo(fileName, arguments))!;
-        var outputTask = process.StandardOutput.ReadToEndAsync();
-        var errorTask = process.StandardError.ReadToEndAsync();
-        await process.WaitForExitAsync().ConfigureAwait(false);
-        return (process.ExitCode, await outputTask.ConfigureAwait(false), await errorTask.ConfigureAwait(false));
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using ZenbeZa.Core.Models;
 
@@ -21,24 +20,25 @@ public sealed class WindowsDiagnosticsService
         _powershellCommand = powershellCommand ?? "powershell";
     }
 
-    public Task<SecurityStatus> GetSecurityStatusAsync() => Task.Run(() => new SecurityStatus
+    public async Task<SecurityStatus> GetSecurityStatusAsync() => new SecurityStatus
     {
-        DefenderStatus = Run("(Get-MpComputerStatus).RealTimeProtectionEnabled") switch
+        DefenderStatus = await RunAsync("(Get-MpComputerStatus).RealTimeProtectionEnabled").ConfigureAwait(false) switch
         {
             ["True"] => "Protection en temps réel activée",
             ["False"] => "Protection en temps réel désactivée",
             _ => Unavailable
         },
-        FirewallStatus = DescribeFirewall(Run("(Get-NetFirewallProfile).Enabled")),
-        WindowsUpdateStatus = Run("(Get-HotFix | Sort-Object InstalledOn | Select-Object -Last 1).InstalledOn.ToString('yyyy-MM-dd')") is [var date]
+        FirewallStatus = DescribeFirewall(await RunAsync("(Get-NetFirewallProfile).Enabled").ConfigureAwait(false)),
+        WindowsUpdateStatus = await RunAsync("(Get-HotFix | Sort-Object InstalledOn | Select-Object -Last 1).InstalledOn.ToString('yyyy-MM-dd')").ConfigureAwait(false) is [var date]
             && DateTime.TryParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)
                 ? "Dernière mise à jour installée : " + date
                 : Unavailable
-    });
+    };
 
     public List<StartupAppInfo> GetStartupApplications()
     {
-        var lines = Run("Get-CimInstance Win32_StartupCommand | ForEach-Object { \"$($_.Name)|$($_.Command)|$($_.Location)\" }") ?? Array.Empty<string>();
+        // Synchronous for its caller; the awaits below never return to a UI context.
+        var lines = RunAsync("Get-CimInstance Win32_StartupCommand | ForEach-Object { \"$($_.Name)|$($_.Command)|$($_.Location)\" }").GetAwaiter().GetResult() ?? Array.Empty<string>();
         var apps = new List<StartupAppInfo>();
         foreach (var line in lines)
         {
@@ -70,27 +70,12 @@ public sealed class WindowsDiagnosticsService
     /// <summary>
     /// The non-empty lines that the command printed, or null when it could not start or failed.
     /// </summary>
-    private string[]? Run(string command)
+    private async Task<string[]?> RunAsync(string command)
     {
-        var startInfo = new ProcessStartInfo(_powershellCommand)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true
-        };
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-Command", command })
-            startInfo.ArgumentList.Add(argument);
         try
         {
-            using var process = Process.Start(startInfo)!;
-            var errorTask = process.StandardError.ReadToEndAsync();
-            var output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            errorTask.Wait();
-            return process.ExitCode == 0
-                ? output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                : null;
+            var (exitCode, output, _) = await ProcessRunner.RunAsync(_powershellCommand, new[] { "-NoProfile", "-NonInteractive", "-Command", command }).ConfigureAwait(false);
+            return exitCode == 0 ? ProcessRunner.Lines(output) : null;
         }
         catch (System.ComponentModel.Win32Exception)
         {
