@@ -54,9 +54,11 @@ public static class PathSecurityValidator
             var fullPath = Path.GetFullPath(filePath);
             foreach (var root in ProtectedSystemRoots)
             {
-                // Case-insensitive text prefix test on the full resolved path.
+                // Case-insensitive test on the full resolved path: the root itself or a path
+                // below it, not a sibling whose name starts with the root's name.
                 if (!string.IsNullOrEmpty(root) &&
-                    fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                    fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase) &&
+                    (fullPath.Length == root.Length || fullPath[root.Length] == Path.DirectorySeparatorChar))
                     return true;
             }
             return false;

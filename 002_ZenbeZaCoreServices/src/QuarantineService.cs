@@ -51,7 +51,7 @@ public sealed class QuarantineService
             File.SetAttributes(quarantineFilePath, FileAttributes.ReadOnly | FileAttributes.Hidden);
 
             // The record is built only after the move succeeds. If the move throws, nothing is
-            // saved.
+            // saved; if saving throws, the move is undone.
             var item = new QuarantineItem
             {
                 Id = quarantineId,
@@ -63,7 +63,14 @@ public sealed class QuarantineService
                 FileSize = fileSize
             };
 
-            await _history.SaveQuarantineItemAsync(item).ConfigureAwait(false);
+            try { await _history.SaveQuarantineItemAsync(item).ConfigureAwait(false); }
+            catch
+            {
+                // Without a record the file could never be restored, so it goes back where it was.
+                File.SetAttributes(quarantineFilePath, FileAttributes.Normal);
+                File.Move(quarantineFilePath, filePath);
+                throw;
+            }
 
             return (true, "Fichier mis en quarantaine avec succès.", item);
         }

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using ZenbeZa.Core.Services;
 
 namespace ZenbeZa.Core.Tests;
@@ -37,5 +38,19 @@ public class QuarantineTests
         Assert.True(deleted);
         Assert.False(File.Exists(item.QuarantinePath));
         Assert.Empty(await history.GetQuarantineItemsAsync());
+
+        // When the record can't be written, the file goes back where it was.
+        File.WriteAllText(suspect, "contenu suspect");
+        using (var conn = new SqliteConnection($"Data Source={tmp.Combine("history.db")}"))
+        {
+            conn.Open();
+            using var drop = conn.CreateCommand();
+            drop.CommandText = "DROP TABLE QuarantineItems";
+            drop.ExecuteNonQuery();
+        }
+        (quarantined, _, _) = await quarantine.QuarantineFileAsync(suspect, "Eicar-Test");
+        Assert.False(quarantined);
+        Assert.Equal("contenu suspect", File.ReadAllText(suspect));
+        Assert.Empty(Directory.GetFiles(tmp.Combine("quarantine")));
     }
 }

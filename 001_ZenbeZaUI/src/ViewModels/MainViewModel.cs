@@ -166,7 +166,7 @@ public partial class MainViewModel : ObservableObject
         SignatureStateLabel = status.HasValidSignatures ? "Signatures disponibles" : "Signatures absentes ou invalides";
         LastUpdateText = status.LastUpdateSuccess?.ToLocalTime().ToString("g") ?? "Aucune";
         // Warns on missing signatures too, not only on a missing engine.
-        ShowEngineWarning = !status.IsClamAvAvailable || !status.HasValidSignatures;
+        ShowEngineWarning = !IsEngineAvailable || !status.HasValidSignatures;
 
         var diag = await _diagnostics.GetSecurityStatusAsync();
         DefenderStatus = diag.DefenderStatus;
@@ -461,11 +461,18 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// async void, as an event handler. It ignores IsScanning, so it can run alongside a manual
-    /// scan, and CancelScan cannot stop it. It reports no progress to the UI.
+    /// scan, and CancelScan cannot stop it. It reports no progress to the UI, only an error.
     /// </summary>
     private async void OnWatcherFileReady(string filePath)
     {
-        await _orchestrator.RunScanAsync(ScanType.RealTime, new[] { filePath });
+        try
+        {
+            await _orchestrator.RunScanAsync(ScanType.RealTime, new[] { filePath });
+        }
+        catch (Exception ex)
+        {
+            WatcherStatusText = $"Erreur : {ex.Message}";
+        }
     }
 
     [RelayCommand]
