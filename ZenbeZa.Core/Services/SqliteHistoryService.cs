@@ -13,13 +13,13 @@ public sealed class SqliteHistoryService
 
     public SqliteHistoryService(string? dbPath = null)
     {
-        var safeSavePath = dbPath ?? Path.Combine(
+        var databasePath = dbPath ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ZENBEZA_SECURITY", "history.db");
 
         // The null-forgiving operator assumes the path includes a folder part.
-        Directory.CreateDirectory(Path.GetDirectoryName(safeSavePath)!);
-        _connectionString = $"Data Source={safeSavePath}";
+        Directory.CreateDirectory(Path.GetDirectoryName(databasePath)!);
+        _connectionString = $"Data Source={databasePath}";
         // Tables are created synchronously here, so every later call finds them.
         InitializeDatabase();
     }
@@ -222,8 +222,8 @@ VALUES ($id, $orig, $qpath, $threat, $sha, $date, $size);";
             txt.AppendLine($"Fichiers: {item.FilesScanned} | Menaces: {item.ThreatsDetected} | Ignorés: {item.FilesSkipped} | Durée: {item.Duration.TotalSeconds:F1}s");
             txt.AppendLine($"Signatures: {item.SignatureVersion}");
             // One indented line per finding, under its scan.
-            foreach (var find in item.Findings)
-                txt.AppendLine($"  - [{find.Confidence}] {find.ThreatName} ({find.EngineSource}) -> {find.FilePath}");
+            foreach (var finding in item.Findings)
+                txt.AppendLine($"  - [{finding.Confidence}] {finding.ThreatName} ({finding.EngineSource}) -> {finding.FilePath}");
             txt.AppendLine(new string('-', 60));
         }
         await File.WriteAllTextAsync(outputPath, txt.ToString(), System.Text.Encoding.UTF8).ConfigureAwait(false);

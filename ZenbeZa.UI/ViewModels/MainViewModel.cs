@@ -281,23 +281,23 @@ public partial class MainViewModel : ObservableObject
         // it finds nothing, the total stays 0 and progress stays indeterminate.
         _ = Task.Run(() =>
         {
-            int c = 0;
-            foreach (var t in targetList)
+            int fileCount = 0;
+            foreach (var target in targetList)
             {
                 if (scanToken.IsCancellationRequested) break;
                 try
                 {
-                    if (File.Exists(t)) c++;
-                    else if (Directory.Exists(t))
-                        c += Directory.EnumerateFiles(t, "*", new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true }).Count();
+                    if (File.Exists(target)) fileCount++;
+                    else if (Directory.Exists(target))
+                        fileCount += Directory.EnumerateFiles(target, "*", new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true }).Count();
                 }
                 catch { }
             }
-            if (c > 0)
+            if (fileCount > 0)
             {
                 // Paired with the Volatile.Read in the progress callback, because this local is
                 // written off the UI thread.
-                Volatile.Write(ref totalFilesToScan, c);
+                Volatile.Write(ref totalFilesToScan, fileCount);
                 display.IsIndeterminateProgress = false;
             }
         });
